@@ -44,11 +44,11 @@ static Entry *Dataspace(int64_t instanceId, int64_t dataspaceId, int64_t variabl
     return d && variableId >= 0 && variableId < d->count ? d : NULL;
 }
 
-static int64_t Deploy(const int64_t *words, int64_t count, int isInstance)
+static Entry *Deploy(const int64_t *words, int64_t count, int isInstance)
 {
     Entry *e, **last = &entries;
     if (!words || count <= 0)
-        return -1;
+        return NULL;
     e = calloc(1, sizeof(Entry));
     e->id = ++lastId;
     e->count = count;
@@ -60,7 +60,7 @@ static int64_t Deploy(const int64_t *words, int64_t count, int isInstance)
     while (*last)
         last = &(*last)->next;
     *last = e;
-    return e->id;
+    return e;
 }
 
 static void Undeploy(int64_t id, int isInstance)
@@ -111,20 +111,19 @@ static int64_t Run(int64_t instanceId, uint64_t *instanceStatus, int untilTimeSt
 
 int64_t DeployInstance(const int64_t *compiledInstance, int64_t compiledSize, int debug, double dt, double timeout)
 {
-    int64_t id = Deploy(compiledInstance, compiledSize, 1);
-    Entry *e = Find(id);
-    if (e)
-    {
-        e->debug = debug;
-        e->dt = dt;
-        e->timeout = timeout;
-    }
-    return id;
+    Entry *e = Deploy(compiledInstance, compiledSize, 1);
+    if (!e)
+        return -1;
+    e->debug = debug;
+    e->dt = dt;
+    e->timeout = timeout;
+    return e->id;
 }
 
 int64_t DeployGlobalDataspace(const int64_t *compiledDataspace, int64_t compiledSize)
 {
-    return Deploy(compiledDataspace, compiledSize, 0);
+    Entry *e = Deploy(compiledDataspace, compiledSize, 0);
+    return e ? e->id : -1;
 }
 
 void UndeployInstance(int64_t instanceId)
