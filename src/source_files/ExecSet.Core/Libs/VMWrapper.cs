@@ -200,9 +200,9 @@ internal class VMWrapper
         return _GetTaskCallStackSize(instanceId, taskId, ref callStackSize);
     }
 
-    public unsafe Int64 GetTaskCallStack(Int64 instanceId, Int64 taskId, ref Int64[] datasapceIds, ref Int64[] instructionIds)
+    public unsafe Int64 GetTaskCallStack(Int64 instanceId, Int64 taskId, ref Int64[] dataspaceIds, ref Int64[] instructionIds)
     {
-        if (datasapceIds.Length != instructionIds.Length)
+        if (dataspaceIds.Length != instructionIds.Length)
         {
             throw new ArgumentException("dataspaceIds and instructionIds must have the same length");
         }
@@ -211,10 +211,10 @@ internal class VMWrapper
         Int64 retStatus = 0;
         try
         {
-            unmanagedDataspaceIds = Marshal.AllocHGlobal(datasapceIds.Length * Marshal.SizeOf(typeof(Int64)));
-            unmanagedInstructionIds = Marshal.AllocHGlobal(datasapceIds.Length * Marshal.SizeOf(typeof(Int64)));
-            retStatus = GetTaskCallStack(instanceId, taskId, (Int64*)unmanagedDataspaceIds.ToPointer(), (Int64*)unmanagedInstructionIds.ToPointer(), (UInt64)datasapceIds.Length);
-            Marshal.Copy(unmanagedDataspaceIds, datasapceIds, 0, datasapceIds.Length);
+            unmanagedDataspaceIds = Marshal.AllocHGlobal(dataspaceIds.Length * Marshal.SizeOf(typeof(Int64)));
+            unmanagedInstructionIds = Marshal.AllocHGlobal(dataspaceIds.Length * Marshal.SizeOf(typeof(Int64)));
+            retStatus = GetTaskCallStack(instanceId, taskId, (Int64*)unmanagedDataspaceIds.ToPointer(), (Int64*)unmanagedInstructionIds.ToPointer(), (UInt64)dataspaceIds.Length);
+            Marshal.Copy(unmanagedDataspaceIds, dataspaceIds, 0, dataspaceIds.Length);
             Marshal.Copy(unmanagedInstructionIds, instructionIds, 0, instructionIds.Length);
         }
         finally
